@@ -21,7 +21,7 @@ namespace TenkoNote
         /// The tables are created here and not in each window, so they exist before any child
         /// window queries them. IF NOT EXISTS makes repeated starts harmless.
         /// </summary>
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
 
         {
             string dbPath = Global.GetPath();
@@ -73,10 +73,39 @@ namespace TenkoNote
 
             }
 
+            await LicenseManager.CheckLicenseAsync();
+
             // リストボックスをクリアしてデフォルトメッセージを表示
             ExpiryWarningListBox.Items.Clear();
-            // RefreshBackup is not called at startup. The main screen always opens in this limited
-            // state until a backup folder is first set from the menu.
+            if (LicenseManager.CurrentUserPlan != "free")
+            {
+                // pro / freepro: ボタンとメニューはXAMLのまま有効、有効期限が30日以内の乗務員を表示
+                RefreshBackup();
+                using (var conn = new SqliteConnection("Data Source=" + dbPath))
+                {
+                    conn.Open();
+                    using (var cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = "SELECT Name, ExpiryDate FROM stafftable WHERE ExpiryDate <= @Limit ORDER BY ExpiryDate";
+                        cmd.Parameters.AddWithValue("@Limit", DateTime.Today.AddDays(30).ToString("yyyy/MM/dd"));
+                        using (var reader = cmd.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                ExpiryWarningListBox.Items.Add($"{reader["Name"]} 有効期限 {reader["ExpiryDate"]}");
+                            }
+                        }
+                    }
+                }
+                return;
+            }
+
+            if (LicenseManager.ShowTrialExpiredMessage)
+            {
+                MessageBox.Show("体験期間が終了しました。機能が制限されています。", "お知らせ", MessageBoxButton.OK, MessageBoxImage.Information);
+                LicenseManager.ShowTrialExpiredMessage = false;
+            }
+            // The free plan opens in this limited state.
             ExpiryWarningListBox.Items.Add("機能が制限されています");
 
             // ボタンを無効化
