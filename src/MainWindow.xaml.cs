@@ -284,6 +284,21 @@ namespace TenkoNote
                 this.RefreshBackup(); 
             }
         }
+        // 終了時にデータベースをバックアップ先へコピー
+        private void MainWindow_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(backupPath))
+                return;
+
+            try
+            {
+                File.Copy(Global.GetPath(), Path.Combine(backupPath, "tenko.db"), true);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"バックアップに失敗しました：\n{ex.Message}", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
         //以下ヘルプ
         private void HelpMenu_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
