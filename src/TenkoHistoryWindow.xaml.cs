@@ -30,8 +30,11 @@ namespace TenkoNote
         {
             TenkoResultItemReset();
             LoaddataToComboBox();
-            TenkoPreviewButton.IsEnabled = false;
-            TenkoCsvExportButton.IsEnabled = false;
+            if (LicenseManager.CurrentUserPlan == "free")
+            {
+                TenkoPreviewButton.IsEnabled = false;
+                TenkoCsvExportButton.IsEnabled = false;
+            }
         }
         //--- 検索結果エリアのリセット処理 ---
         private void TenkoResultItemReset()
