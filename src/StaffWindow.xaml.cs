@@ -144,7 +144,7 @@ namespace TenkoNote
                     WHERE Name = @OldName";
 
                 cmd.Parameters.AddWithValue("@NewName", StaffNameTextBox.Text);
-                cmd.Parameters.AddWithValue("@ExpiryDate", ExpiryDateTextBox.Text);
+                cmd.Parameters.AddWithValue("@ExpiryDate", expiryDateText);
                 cmd.Parameters.AddWithValue("@IsDriver", isDriver);
                 cmd.Parameters.AddWithValue("@IsInspector", isInspector);
                 cmd.Parameters.AddWithValue("@OldName", staffeditingname);
@@ -156,7 +156,7 @@ namespace TenkoNote
                     VALUES (@NewName, @ExpiryDate, @Driver, @Inspector)";
 
                 cmd.Parameters.AddWithValue("@NewName", StaffNameTextBox.Text);
-                cmd.Parameters.AddWithValue("@ExpiryDate", ExpiryDateTextBox.Text);
+                cmd.Parameters.AddWithValue("@ExpiryDate", expiryDateText);
                 cmd.Parameters.AddWithValue("@Driver", isDriver);
                 cmd.Parameters.AddWithValue("@Inspector", isInspector);
             }
@@ -176,6 +176,8 @@ namespace TenkoNote
                 return;
             }
 
+            // 編集・新規の途中で別の氏名を選んだ場合は、その編集を取り消して表示のみに戻す
+            ResetState();
             DriverCheckBox.IsEnabled = false;
             InspectorCheckBox.IsEnabled = false;
 
