@@ -149,29 +149,6 @@ namespace TenkoNote
                 var beforeRows = driverRows.Where(r => r["Kubun"]?.ToString() == "乗務前").ToList();
                 var afterRows = driverRows.Where(r => r["Kubun"]?.ToString() == "乗務後").ToList();
 
-                //　乗務後は記録されているのに、乗務前の記録がない場合への対応
-                if (beforeRows.Count == 0 && afterRows.Count > 0)
-                {
-                    foreach (var after in afterRows)
-                    {
-                        //行生成
-                        DataRow outputRow = summaryTable.NewRow();
-                        outputRow["DriverName"] = driverName;
-                        //乗務前は空欄
-                        outputRow["BeforeDate"] = "";
-                        outputRow["BeforeTime"] = "";
-                        outputRow["BeforeCarNumber"] = "";
-                        outputRow["BeforeInspector"] = "";
-                        //点呼後に記録されているものを入力する
-                        outputRow["AfterDate"] = after["TenkoDate"]?.ToString() ?? "";
-                        outputRow["AfterTime"] = after["TenkoTime"]?.ToString() ?? "";
-                        outputRow["AfterCarNumber"] = after["CarNumber"]?.ToString() ?? "";
-                        outputRow["AfterInspector"] = after["InspectorName"]?.ToString() ?? "";
-
-                        summaryTable.Rows.Add(outputRow);
-                    }
-                }
-
                 foreach (var before in beforeRows)
                 {
                     //行生成
@@ -221,6 +198,29 @@ namespace TenkoNote
                     }
 
                     summaryTable.Rows.Add(newRow);
+                }
+
+                //　どの乗務前とも対にならなかった乗務後（乗務前の記録がない場合を含む）への対応
+                if (afterRows.Count > 0)
+                {
+                    foreach (var after in afterRows)
+                    {
+                        //行生成
+                        DataRow outputRow = summaryTable.NewRow();
+                        outputRow["DriverName"] = driverName;
+                        //乗務前は空欄
+                        outputRow["BeforeDate"] = "";
+                        outputRow["BeforeTime"] = "";
+                        outputRow["BeforeCarNumber"] = "";
+                        outputRow["BeforeInspector"] = "";
+                        //点呼後に記録されているものを入力する
+                        outputRow["AfterDate"] = after["TenkoDate"]?.ToString() ?? "";
+                        outputRow["AfterTime"] = after["TenkoTime"]?.ToString() ?? "";
+                        outputRow["AfterCarNumber"] = after["CarNumber"]?.ToString() ?? "";
+                        outputRow["AfterInspector"] = after["InspectorName"]?.ToString() ?? "";
+
+                        summaryTable.Rows.Add(outputRow);
+                    }
                 }
             }
             // -------------------------

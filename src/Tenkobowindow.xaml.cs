@@ -104,33 +104,6 @@ namespace TenkoNote
                     var preList = all.Where(r => r["Kubun"]?.ToString() == "乗務前").ToList();
                     var postList = all.Where(r => r["Kubun"]?.ToString() == "乗務後").ToList();
 
-                    // 乗務前が無く乗務後がある場合
-                    if (preList.Count == 0 && postList.Count > 0)
-                    {
-                        foreach (var post in postList)
-                        {
-                            DataRow row = resultTable.NewRow();
-                            row["DriverName"] = driverName;
-                            row["PreDate"] = "";
-                            row["PreTime"] = "";
-                            row["PreCarNumber"] = "";
-                            row["PreAlcohol"] = DBNull.Value;
-                            row["PreLicense"] = "";
-                            row["PreHealth"] = "";
-                            row["PreMedicine"] = "";
-                            row["PreInspector"] = "";
-                            row["PostDate"] = post["TenkoDate"]?.ToString() ?? "";
-                            row["PostTime"] = post["TenkoTime"]?.ToString() ?? "";
-                            row["PostCarNumber"] = post["CarNumber"]?.ToString() ?? "";
-                            row["PostAlcohol"] = post["AlcoholValue"] != DBNull.Value ? Convert.ToDouble(post["AlcoholValue"]) : (object)DBNull.Value;
-                            row["PostLicense"] = post["LicenseCheck"]?.ToString() ?? "";
-                            row["PostHealth"] = post["HealthStatus"]?.ToString() ?? "";
-                            row["PostMedicine"] = post["MedicineStatus"]?.ToString() ?? "";
-                            row["PostInspector"] = post["InspectorName"]?.ToString() ?? "";
-                            resultTable.Rows.Add(row);
-                        }
-                    }
-
                     // 乗務前ごとの処理
                     foreach (var pre in preList)
                     {
@@ -181,6 +154,33 @@ namespace TenkoNote
                             row["PostInspector"] = "";
                         }
                         resultTable.Rows.Add(row);
+                    }
+
+                    // どの乗務前とも対にならなかった乗務後（乗務前が無い場合を含む）
+                    if (postList.Count > 0)
+                    {
+                        foreach (var post in postList)
+                        {
+                            DataRow row = resultTable.NewRow();
+                            row["DriverName"] = driverName;
+                            row["PreDate"] = "";
+                            row["PreTime"] = "";
+                            row["PreCarNumber"] = "";
+                            row["PreAlcohol"] = DBNull.Value;
+                            row["PreLicense"] = "";
+                            row["PreHealth"] = "";
+                            row["PreMedicine"] = "";
+                            row["PreInspector"] = "";
+                            row["PostDate"] = post["TenkoDate"]?.ToString() ?? "";
+                            row["PostTime"] = post["TenkoTime"]?.ToString() ?? "";
+                            row["PostCarNumber"] = post["CarNumber"]?.ToString() ?? "";
+                            row["PostAlcohol"] = post["AlcoholValue"] != DBNull.Value ? Convert.ToDouble(post["AlcoholValue"]) : (object)DBNull.Value;
+                            row["PostLicense"] = post["LicenseCheck"]?.ToString() ?? "";
+                            row["PostHealth"] = post["HealthStatus"]?.ToString() ?? "";
+                            row["PostMedicine"] = post["MedicineStatus"]?.ToString() ?? "";
+                            row["PostInspector"] = post["InspectorName"]?.ToString() ?? "";
+                            resultTable.Rows.Add(row);
+                        }
                     }
                 }
             }
