@@ -36,7 +36,7 @@ namespace TenkoNote
         }
         /// <summary>
         /// Lists every car number in the order SQLite returns the rows. Duplicate numbers appear as
-        /// separate entries because nothing in the shown schema enforces uniqueness.
+        /// separate entries because nothing in the schema enforces uniqueness.
         /// </summary>
         private void LoadCarNumberList()
         {
