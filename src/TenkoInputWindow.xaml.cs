@@ -409,7 +409,7 @@ namespace TenkoNote
 			}	
 		}
 
-		private void StaffSaveCancelButton_Click(object sender, RoutedEventArgs e)
+		private void TenkoInputSaveCancelButton_Click(object sender, RoutedEventArgs e)
 		{
 			SelectedRow = null;
 			Close();

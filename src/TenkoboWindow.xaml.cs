@@ -108,17 +108,17 @@ namespace TenkoNote
                     foreach (var pre in preList)
                     {
                         TimeSpan beforeTime;
-                        string preDate = pre["TenkoTime"]?.ToString() ?? "";
+                        string preTime = pre["TenkoTime"]?.ToString() ?? "";
                         // A time that fails to parse leaves beforeTime at zero, so any post check
                         // with a parsable time after midnight will match it.
-                        TimeSpan.TryParse(preDate, out beforeTime);
+                        TimeSpan.TryParse(preTime, out beforeTime);
 
                         // 乗務前の後に直近の乗務後を検索
-                        DataRow match = postList.FirstOrDefault(ar => { TimeSpan ax; TimeSpan.TryParse(ar["TenkoTime"]?.ToString() ?? "", out ax); return ax > beforeTime; });
+                        DataRow match = postList.FirstOrDefault(ar => { TimeSpan postTime; TimeSpan.TryParse(ar["TenkoTime"]?.ToString() ?? "", out postTime); return postTime > beforeTime; });
                         DataRow row = resultTable.NewRow();
                         row["DriverName"] = driverName;
                         row["PreDate"] = pre["TenkoDate"]?.ToString() ?? "";
-                        row["PreTime"] = preDate;
+                        row["PreTime"] = preTime;
                         row["PreCarNumber"] = pre["CarNumber"]?.ToString() ?? "";
                         row["PreAlcohol"] = pre["AlcoholValue"] != DBNull.Value ? Convert.ToDouble(pre["AlcoholValue"]) : (object)DBNull.Value;
                         row["PreLicense"] = pre["LicenseCheck"]?.ToString() ?? "";
